@@ -1,0 +1,86 @@
+using System;
+
+namespace HWRevitServerInstall.Core.constant
+{
+    /// <summary>
+    /// Windows optional feature names that the server needs enabled. Each entry must be spelled
+    /// exactly as Windows names the feature.
+    /// </summary>
+    class HWFeatureNames2RunRevitServer
+    {
+        private static String[] _featureNames2RunRevitServer = new String[]{
+                "WAS-WindowsActivationService"
+                , "WAS-NetFxEnvironment"
+                , "WAS-ProcessModel"
+                , "WAS-ConfigurationAPI"
+                , "IIS-HostableWebCore"
+                , "IIS-WebServerRole"
+                , "IIS-FTPServer"
+                , "IIS-FTPSvc"
+                , "IIS-FTPExtensibility"
+                , "IIS-WebServerManagementTools"
+                , "IIS-IIS6ManagementCompatibility"
+                , "IIS-WMICompatibility"
+                , "IIS-Metabase"
+                , "IIS-LegacySnapIn"
+                , "IIS-LegacyScripts"
+                , "IIS-ManagementService"
+                , "IIS-ManagementScriptingTools"
+                , "IIS-ManagementConsole"
+                , "IIS-WebServer"
+                , "IIS-Security"
+                , "IIS-IISCertificateMappingAuthentication"
+                , "IIS-IPSecurity"
+                , "IIS-URLAuthorization"
+                , "IIS-WindowsAuthentication"
+                , "IIS-BasicAuthentication"
+                , "IIS-ClientCertificateMappingAuthentication"
+                , "IIS-RequestFiltering"
+                , "IIS-DigestAuthentication"
+                , "IIS-CommonHttpFeatures"
+                , "IIS-HttpErrors"
+                , "IIS-HttpRedirect"
+                , "IIS-WebDAV"
+                , "IIS-StaticContent"
+                , "IIS-DefaultDocument"
+                , "IIS-DirectoryBrowsing"
+                , "IIS-Performance"
+                , "IIS-HttpCompressionDynamic"
+                , "IIS-HttpCompressionStatic"
+                , "IIS-ApplicationDevelopment"
+                , "IIS-NetFxExtensibility"
+                , "IIS-ISAPIExtensions"
+                , "IIS-ISAPIFilter"
+                , "IIS-ASP"
+                , "IIS-ASPNET"
+                , "IIS-CGI"
+                , "IIS-ServerSideIncludes"
+                , "IIS-HealthAndDiagnostics"
+                , "IIS-HttpLogging"
+                , "IIS-ODBCLogging"
+                , "IIS-HttpTracing"
+                , "IIS-RequestMonitor"
+                , "IIS-LoggingLibraries"
+                , "IIS-CustomLogging"
+                , "NetFx3", "WCF-HTTP-Activation"
+                , "WCF-NonHTTP-Activation"
+                , "IIS-NetFxExtensibility45"
+                ,"IIS-WebSockets"
+                ,"IIS-ApplicationInit"
+                ,"IIS-ASPNET45"
+                ,"IIS-CertProvider"
+                ,"WCF-Services45"
+                ,"WCF-HTTP-Activation45"
+                ,"WCF-TCP-Activation45"
+                ,"WCF-TCP-PortSharing45"};
+
+        /// <summary>
+        /// Returns the shared array itself, so a caller that writes into it changes the list for
+        /// every later caller.
+        /// </summary>
+        public static String[] Names
+        {
+            get { return _featureNames2RunRevitServer; }
+        }
+    }
+}
