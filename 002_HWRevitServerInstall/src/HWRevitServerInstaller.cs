@@ -4,7 +4,6 @@ using HWRevitServerInstall.Core.constant;
 using HWRevitServerInstall.Core.util;
 using log4net;
 using log4net.Config;
-using Microsoft.Dism;
 using Microsoft.Web.Administration;
 using System;
 using System.Collections.Generic;

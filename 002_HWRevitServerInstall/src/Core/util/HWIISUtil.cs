@@ -218,7 +218,7 @@ namespace HWRevitServerInstall.Core.util
         /// method on the pool. Bad arguments are thrown only to reach the catch, which reports them
         /// a second time.
         /// </summary>
-        public static void ManageAppPoolRun(string appPoolName, String method, IProgress<string> progress)
+        public static void ManageAppPoolRun(string appPoolName, String method, IProgress<string> progress = null)
         {
             DirectoryEntry apppool = null;
             string progressInfo = "";
