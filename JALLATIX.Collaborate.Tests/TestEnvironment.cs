@@ -28,6 +28,7 @@ namespace JALLATIX.Collaborate.Tests
                 RepoDir = Path.GetDirectoryName(RepoDir.TrimEnd(Path.DirectorySeparatorChar));
             }
             Directory.CreateDirectory(TempDir);
+            Directory.CreateDirectory(Environment.GetFolderPath(Environment.SpecialFolder.Desktop));
             using (RegistryKey key = Registry.LocalMachine.CreateSubKey("SOFTWARE\\Microsoft\\Windows NT\\CurrentVersion"))
             {
                 key.SetValue("ProductName", WindowsName);
@@ -43,6 +44,34 @@ namespace JALLATIX.Collaborate.Tests
 
         public static void Init()
         {
+        }
+
+        /// <summary>
+        /// A new empty folder under the tests' temporary folder.
+        /// </summary>
+        public static string NewDir()
+        {
+            string dir = Path.Combine(TempDir, Guid.NewGuid().ToString());
+            Directory.CreateDirectory(dir);
+            return dir;
+        }
+
+        /// <summary>
+        /// A zip at path holding the given entries (name, content).
+        /// </summary>
+        public static string MakeZip(string path, params string[][] entries)
+        {
+            using (var zip = System.IO.Compression.ZipFile.Open(path, System.IO.Compression.ZipArchiveMode.Create))
+            {
+                foreach (string[] entry in entries)
+                {
+                    using (var writer = new StreamWriter(zip.CreateEntry(entry[0]).Open()))
+                    {
+                        writer.Write(entry[1]);
+                    }
+                }
+            }
+            return path;
         }
 
         public static void WriteSites(string sites)

@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Shapes;
 namespace JALLATIX.Collaborate.Installation
 {
     public class Constant

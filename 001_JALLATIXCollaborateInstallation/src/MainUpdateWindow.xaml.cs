@@ -5,7 +5,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Input;
-using System.Windows.Shapes;
 using System.Collections.Concurrent;
 using System.IO.Compression;
 using System.Threading.Tasks;
