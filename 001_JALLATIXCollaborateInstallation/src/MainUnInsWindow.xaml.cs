@@ -42,8 +42,7 @@ namespace JALLATIX.Collaborate.Installation
             try
             {
                 string desktopPath = Environment.GetFolderPath(Environment.SpecialFolder.Desktop);
-                string programs = Environment.GetFolderPath(Environment.SpecialFolder.Programs);
-                programs = Path.Combine(programs, "alvotor\\协同大师");
+                string programs = Utils.CommonUtils.GetStartMenuDir();
                 if (uninstallXT)
                 {
 
