@@ -181,7 +181,7 @@ namespace JALLATIX.Collaborate.Installation
                     if (poweredUp)
                     {
                         key.SetValue(
-                            "HWTeamworkMaster", String.Format("\"{0}\"", Path.Combine(productDir, "HWTeamworkMaster", ".exe")));
+                            "HWTeamworkMaster", String.Format("\"{0}\"", Path.Combine(productDir, "HWTeamworkMaster.exe")));
                     }
                     else
                     {
