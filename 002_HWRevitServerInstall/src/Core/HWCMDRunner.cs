@@ -43,12 +43,12 @@ namespace HWRevitServerInstall.Core
                 int exitCode;
                 string info = RunDism(null, "/Online /Get-FeatureInfo /FeatureName:" + name, enableEnglishOutput, out exitCode);
                 output.AppendLine(info);
-                Match state = Regex.Match(info, @"^\s*State\s*:\s*(.+?)\s*$", RegexOptions.Multiline);
-                string stateText = name + " : " + (state.Success ? state.Groups[1].Value : "");
-                HWProgressUtil.Report(progress, stateText);
-                logger.Info(stateText);
-                if (state.Success && (state.Groups[1].Value.Equals("Enable Pending", StringComparison.OrdinalIgnoreCase)
-                    || state.Groups[1].Value.Equals("Disable Pending", StringComparison.OrdinalIgnoreCase)))
+                Match stateMatch = Regex.Match(info, @"^\s*State\s*:\s*(.+?)\s*$", RegexOptions.Multiline);
+                string state = stateMatch.Success ? stateMatch.Groups[1].Value : "";
+                HWProgressUtil.Report(progress, name + " : " + state);
+                logger.Info(name + " : " + state);
+                if (state.Equals("Enable Pending", StringComparison.OrdinalIgnoreCase)
+                    || state.Equals("Disable Pending", StringComparison.OrdinalIgnoreCase))
                 {
                     requiredRestart = true;
                 }
