@@ -1,5 +1,7 @@
+using System.IO;
 using System.Windows;
 using JALLATIX.Collaborate.Installation.Core;
+using JALLATIX.Collaborate.Installation.Utils;
 using HWRevitServerInstall.Core.constant;
 
 namespace JALLATIX.Collaborate.Installation
@@ -37,8 +39,10 @@ namespace JALLATIX.Collaborate.Installation
             {
                 _uiFinish.Visibility = Visibility.Visible;
             }
-            else if (status == InstallStatus.eFailed_Install_SR)
+            else if (status == InstallStatus.eFailed_Install_SR ||
+                (status == InstallStatus.eFailed_Install_XT && File.Exists(InstallInfo.Instance.XTClientExePath)))
             {
+                // The model server failed: alone (eFailed_Install_SR), or after the client was installed.
                 _uiFailedSR.InitUI(status, component, logPath);
                 _uiFailedSR.Visibility = Visibility.Visible;
             }

@@ -318,8 +318,8 @@ namespace JALLATIX.Collaborate.Installation.UI
         {
             InstallStatus status = InstallStatus.eUnkown;
             // With the client selected, success maps to eSuccess_Install_XT and failure to
-            // eFailed_Install_SR. Without it, success maps to eSuccess_Install_SR and failure to
-            // eFailed_Install_XT.
+            // eFailed_Install_XT. Without it, success maps to eSuccess_Install_SR and failure to
+            // eFailed_Install_SR.
             if (installSuccess)
             {
 
@@ -327,7 +327,7 @@ namespace JALLATIX.Collaborate.Installation.UI
             }
             else
             {
-                status = _installXTClient ? InstallStatus.eFailed_Install_SR : InstallStatus.eFailed_Install_XT;
+                status = _installXTClient ? InstallStatus.eFailed_Install_XT : InstallStatus.eFailed_Install_SR;
             }
 
             InstallFinishedEvent.Invoke(status,tip, logPath, componentType);
