@@ -78,6 +78,14 @@ namespace JALLATIX.Collaborate.Tests
         }
 
         [Fact]
+        public void InstallerRunningWithoutItsConfigFileReadsTheSettingsItCarries()
+        {
+            // The test process has no installer .exe.config, as the moved installer has none.
+            Assert.Equal("http://127.0.0.1:8765/", ServerInfoConfig.Instance.CommonServerDomain);
+            Assert.False(ServerInfoConfig.Instance.IEProxyAvailable);
+        }
+
+        [Fact]
         public void UserDataJsonIsKeptBeforeTheClientFolderGoes()
         {
             string clientDir = TestEnvironment.NewDir();
