@@ -117,9 +117,6 @@ namespace HWRevitServerInstall {
         public static async Task<bool> RunAutoInstall(WindowsFormsHost revitServerWindowsFormsHost, HWRevitServerInstallParam installParam, IProgress<string> installProgress, Action<bool, string, string, HWModelServerComponent> action4AfterInstallFinished) {
             bool installSuccess = true;
             bool requiredRestart = false;
-            // A new panel is created on every call, replacing the one held by the shared static
-            // field.
-            _revitServerSetupParentPanel = new Panel();
             string tip = "";
 
             //验证管理员权限
@@ -137,6 +134,9 @@ namespace HWRevitServerInstall {
                 HWSetupWindow.ShowMessageBoxAndAutoClose(revitServerWindowsFormsHost, tip, tip);
                 return requiredRestart;
             }
+            // A new panel for this run, created only once no earlier run is still embedded, so a
+            // running install keeps the panel it clicks in.
+            _revitServerSetupParentPanel = new Panel();
 
             //1验证环境和初始化必要的变量（如果环境不正确，则抛出异常）
             CheckAutoInstallRevitServerEnvironmentAndInit(revitServerWindowsFormsHost, installParam, installProgress);
@@ -328,9 +328,10 @@ namespace HWRevitServerInstall {
             }
             #endregion
 
-            // This message is reported even when installSuccess is false.
-            tip = "红瓦模型服务器安装成功～";
-            HWInstallProgressUtil.ReportProgress(installProgress, tip);
+            if(installSuccess) {
+                tip = "红瓦模型服务器安装成功～";
+                HWInstallProgressUtil.ReportProgress(installProgress, tip);
+            }
             return requiredRestart;
         }
 
@@ -386,11 +387,11 @@ namespace HWRevitServerInstall {
 
         #region 更新控制模块
         /// <summary>
-        /// async void: callers cannot await completion, and errors are only logged. An invalid
-        /// version or a missing install returns from the whole method, so the remaining versions
-        /// are not processed.
+        /// Callers await completion, which includes restarting each app pool; errors are only
+        /// logged. An invalid version or a missing install returns from the whole method, so the
+        /// remaining versions are not processed.
         /// </summary>
-        public static async void UpdateControlModule(Dictionary<int, string> controlModulePackageInfos) {
+        public static async Task UpdateControlModule(Dictionary<int, string> controlModulePackageInfos) {
             try {
                 if(controlModulePackageInfos == null || controlModulePackageInfos.Count == 0) { return; }
 
@@ -483,10 +484,11 @@ namespace HWRevitServerInstall {
                     throw new Exception(msg);
                 }
             }
-            Process process = new Process();
-            process.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
-            process.StartInfo.FileName = revitServerSetupFullPath;
-            process.Start();
+            using(Process process = new Process()) {
+                process.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
+                process.StartInfo.FileName = revitServerSetupFullPath;
+                process.Start();
+            }
             logger.Info("-----启动了revit server安装进程～");
             IntPtr ptr = new IntPtr(0);
             int time = 0;
@@ -511,10 +513,6 @@ namespace HWRevitServerInstall {
         /// <param name="revitServerInstallParam">revi server安装参数</param>
         /// <param name="installProgress">进度条回调</param>
         private static void CheckAutoInstallRevitServerEnvironmentAndInit(WindowsFormsHost revitServerWindowsFormsHost, HWRevitServerInstallParam revitServerInstallParam, IProgress<string> installProgress) {
-
-            //先初始化必要的变量：revit server安装窗口的标题
-            revitServerSetupTitle = HWSetupWindow.GetRevitServerSetupMainWinTitleInSetupINI(revitServerInstallParam.setupExePath);
-
             string msg = "";
             if(revitServerWindowsFormsHost == null) {
                 msg = "红瓦模型服务器安装过程发生异常：请指定有效的WindowsFormsHost控件！";
@@ -529,6 +527,9 @@ namespace HWRevitServerInstall {
                 logger.Error(msg);
                 throw new Exception(msg);
             }
+
+            //先初始化必要的变量：revit server安装窗口的标题
+            revitServerSetupTitle = HWSetupWindow.GetRevitServerSetupMainWinTitleInSetupINI(revitServerInstallParam.setupExePath);
             string revitServerSetupFullPath = revitServerInstallParam.setupExePath;
             string revitServerInstallPath = revitServerInstallParam.installPath;
             string controlModuleSourcePath = revitServerInstallParam.controllerModulePath;
@@ -603,14 +604,16 @@ namespace HWRevitServerInstall {
                 // match ignores case. A line only counts if it equals the name exactly, with no
                 // surrounding spaces.
                 if(RSNContainers.Contains("localhost") || RSNContainers.Contains(Environment.MachineName.ToLower()) || RSNContainers.Contains("127.0.0.1")) { return; }
-                // Append keeps the entries already in the file. Create is used only when the file
-                // does not exist yet.
+                // Append keeps the entries already in the file, ending its last line first when it
+                // has no line break. Create is used only when the file does not exist yet.
                 FileMode fileMode = File.Exists(RSNDotINIFullPath) ? FileMode.Append : FileMode.Create;
                 FileStream fs = null;
                 StreamWriter sw = null;
                 try {
+                    string RSNText = fileMode == FileMode.Append ? File.ReadAllText(RSNDotINIFullPath) : "";
                     fs = new FileStream(RSNDotINIFullPath, fileMode, FileAccess.Write);
                     sw = new StreamWriter(fs);
+                    if(RSNText.Length > 0 && !RSNText.EndsWith("\n")) { sw.WriteLine(); }
                     sw.WriteLine("localhost");
                 } catch(Exception ex) {
                     logger.Error("发生异常：", ex);
@@ -693,6 +696,7 @@ namespace HWRevitServerInstall {
 
                 logger.Info("----------------完成：拷贝模块文件----------------");
             } catch(Exception ex) {
+                success = false;
                 msg = "拷贝模块过程发出错误：" + ex.Message;
                 HWInstallProgressUtil.ReportProgress(installProgress, msg);
                 System.Windows.MessageBox.Show(msg);

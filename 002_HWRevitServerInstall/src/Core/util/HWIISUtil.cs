@@ -92,18 +92,20 @@ namespace HWRevitServerInstall.Core.util
             String progressInfo = "";
             try
             {
-                ServiceController iisService = new ServiceController("iisadmin");
-                if (iisService.Status == ServiceControllerStatus.Running)
+                using (ServiceController iisService = new ServiceController("iisadmin"))
                 {
-                    progressInfo = "准备停止IIS...";
-                    HWProgressUtil.Report(progress, progressInfo);
-                    logger.Info(progressInfo);
-                    iisService.Stop();
-                    progressInfo = "停止IIS命令已经执行...";
-                    logger.Info(progressInfo);
-                    HWProgressUtil.Report(progress, progressInfo);
+                    if (iisService.Status == ServiceControllerStatus.Running)
+                    {
+                        progressInfo = "准备停止IIS...";
+                        HWProgressUtil.Report(progress, progressInfo);
+                        logger.Info(progressInfo);
+                        iisService.Stop();
+                        progressInfo = "停止IIS命令已经执行...";
+                        logger.Info(progressInfo);
+                        HWProgressUtil.Report(progress, progressInfo);
 
-                    logger.Info("IIS的状态：" + iisService.Status.ToString());
+                        logger.Info("IIS的状态：" + iisService.Status.ToString());
+                    }
                 }
             }
             catch (Exception e)
@@ -122,28 +124,30 @@ namespace HWRevitServerInstall.Core.util
             String progressInfo = "";
             try
             {
-                ServiceController iisService = new ServiceController("iisadmin");
-                if (iisService.Status == ServiceControllerStatus.Stopped)
+                using (ServiceController iisService = new ServiceController("iisadmin"))
                 {
-                    progressInfo = "准备启动IIS...";
-                    logger.Info(progressInfo);
-                    HWProgressUtil.Report(progress, progressInfo);
+                    if (iisService.Status == ServiceControllerStatus.Stopped)
+                    {
+                        progressInfo = "准备启动IIS...";
+                        logger.Info(progressInfo);
+                        HWProgressUtil.Report(progress, progressInfo);
 
-                    iisService.Start();
+                        iisService.Start();
 
-                    progressInfo = "启动IIS命令已经执行...";
+                        progressInfo = "启动IIS命令已经执行...";
+                        logger.Info(progressInfo);
+                        HWProgressUtil.Report(progress, progressInfo);
+                    }
+                    else
+                    {
+                        progressInfo = "IIS运行中，无需重复启动。";
+                        logger.Info(progressInfo);
+                        HWProgressUtil.Report(progress, progressInfo);
+                    }
+                    progressInfo = "IIS的状态：" + iisService.Status.ToString();
                     logger.Info(progressInfo);
                     HWProgressUtil.Report(progress, progressInfo);
                 }
-                else
-                {
-                    progressInfo = "IIS运行中，无需重复启动。";
-                    logger.Info(progressInfo);
-                    HWProgressUtil.Report(progress, progressInfo);
-                }
-                progressInfo = "IIS的状态：" + iisService.Status.ToString();
-                logger.Info(progressInfo);
-                HWProgressUtil.Report(progress, progressInfo);
             }
             catch (Exception e)
             {
@@ -160,11 +164,13 @@ namespace HWRevitServerInstall.Core.util
         {
             try
             {
-                var iisManager = new ServerManager();
-                var defaultSite = iisManager.Sites.FirstOrDefault(s => s.Name == "Default Web Site");
-                if(null != defaultSite)
+                using (var iisManager = new ServerManager())
                 {
-                    defaultSite.Stop();
+                    var defaultSite = iisManager.Sites.FirstOrDefault(s => s.Name == "Default Web Site");
+                    if(null != defaultSite)
+                    {
+                        defaultSite.Stop();
+                    }
                 }
             }
             catch (Exception e)
@@ -177,11 +183,13 @@ namespace HWRevitServerInstall.Core.util
         {
             try
             {
-                var iisManager = new ServerManager();
-                var defaultSite = iisManager.Sites.FirstOrDefault(s => s.Name == "Default Web Site");
-                if (null != defaultSite)
+                using (var iisManager = new ServerManager())
                 {
-                    defaultSite.Start();
+                    var defaultSite = iisManager.Sites.FirstOrDefault(s => s.Name == "Default Web Site");
+                    if (null != defaultSite)
+                    {
+                        defaultSite.Start();
+                    }
                 }
             }
             catch (Exception e)
@@ -199,11 +207,13 @@ namespace HWRevitServerInstall.Core.util
             ObjectState ret = ObjectState.Unknown;
             try
             {
-                var iisManager = new ServerManager();
-                var defaultSite = iisManager.Sites.FirstOrDefault(s => s.Name == "Default Web Site");
-                if (null != defaultSite)
+                using (var iisManager = new ServerManager())
                 {
-                    ret = defaultSite.State;
+                    var defaultSite = iisManager.Sites.FirstOrDefault(s => s.Name == "Default Web Site");
+                    if (null != defaultSite)
+                    {
+                        ret = defaultSite.State;
+                    }
                 }
             }
             catch (Exception e)
