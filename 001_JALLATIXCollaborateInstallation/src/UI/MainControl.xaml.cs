@@ -86,12 +86,12 @@ namespace JALLATIX.Collaborate.Installation.UI
                 }
 
                 _combox_rvtServer.ItemsSource = supports;
+                // Subscribed before the first SelectedItem is set, so the initial selection runs
+                // the handler too: it fills the storage box and offers the change link.
+                _combox_rvtServer.SelectionChanged += _combox_rvtServer_SelectionChanged;
                 // First() throws if the enum holds nothing but eUnkown. The catch below logs that
                 // and shows it.
                 _combox_rvtServer.SelectedItem = supports.First();
-                // Subscribed only after the first SelectedItem is set, so the initial selection
-                // does not run the handler and the storage box stays as it was.
-                _combox_rvtServer.SelectionChanged += _combox_rvtServer_SelectionChanged;
             }
             catch (Exception ex)
             {
@@ -197,9 +197,6 @@ namespace JALLATIX.Collaborate.Installation.UI
             // start another check.
             this.IsEnabled = false;
 
-            _textBlock_ins.Visibility = Visibility.Collapsed;
-            _stack_loading.Visibility = Visibility.Visible;
-
             if (_checkBox_agreeInstall.IsChecked != true)
             {
                 MessageBox.Show(
@@ -208,6 +205,9 @@ namespace JALLATIX.Collaborate.Installation.UI
                 this.IsEnabled = true;
                 return;
             }
+
+            _textBlock_ins.Visibility = Visibility.Collapsed;
+            _stack_loading.Visibility = Visibility.Visible;
 
             bool breturn = await CheckData();
 
@@ -268,8 +268,9 @@ namespace JALLATIX.Collaborate.Installation.UI
                 }
 
                 // DirectoryInfo.Parent is null for a drive root, so "D:\" is refused as a storage
-                // folder.
-                if (new System.IO.DirectoryInfo(RevitServerStorageDir).Parent == null)
+                // folder. An empty path is not read here; the empty-path check below refuses it
+                // where the version can be installed.
+                if (!string.IsNullOrWhiteSpace(RevitServerStorageDir) && new System.IO.DirectoryInfo(RevitServerStorageDir).Parent == null)
                 {
                     MessageBox.Show("模型存储路径不能是根目录，请更改存储位置后继续安装。",
                                     "警告消息", MessageBoxButton.OK, MessageBoxImage.Warning);
