@@ -125,7 +125,10 @@ namespace JALLATIX.Collaborate.Installation
                         var downloadedPacakgeInfo = await downloadService.Value.DownloadPackage();
                         var packageInfo = downloadedPacakgeInfo[0];
                         var dir = Path.Combine(tempDir, Guid.NewGuid().ToString());
-                        await ExtractToDirectoryAsync(packageInfo.Item3, dir);
+                        if (!await ExtractToDirectoryAsync(packageInfo.Item3, dir))
+                        {
+                            continue;
+                        }
                         string controlModuleName = Path.GetFileNameWithoutExtension(packageInfo.Item3);
                         map[downloadService.Key] = Path.Combine(dir,  controlModuleName);
                     }
@@ -144,7 +147,7 @@ namespace JALLATIX.Collaborate.Installation
                             Utils.CommonUtils.HandleInstallXml(Constant.XTModelServerProductInstallConfig, serverDir);
                             if (map.Count > 0)
                             {
-                                HWRevitServerInstall.HWRevitServerInstaller.UpdateControlModule(map);
+                                await HWRevitServerInstall.HWRevitServerInstaller.UpdateControlModule(map);
                             }
 
 
@@ -181,7 +184,7 @@ namespace JALLATIX.Collaborate.Installation
                     if (poweredUp)
                     {
                         key.SetValue(
-                            "HWTeamworkMaster", String.Format("\"{0}\"", Path.Combine(productDir, "HWTeamworkMaster.exe")));
+                            "HWTeamworkMaster", String.Format("\"{0}\"", Path.Combine(productDir, _productId == Constant.XTProductID ? Constant.XTClientExeName : Constant.XTModelServerMgrExeName)));
                     }
                     else
                     {
