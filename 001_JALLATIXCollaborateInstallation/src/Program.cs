@@ -34,7 +34,7 @@ namespace JALLATIX.Collaborate.Installation
             var dllName = partInfos[0];
             if (partInfos.Length > 1)
             {
-                var culture = partInfos[1];
+                var culture = Array.Find(partInfos, p => p.Trim().StartsWith("Culture=", StringComparison.OrdinalIgnoreCase)) ?? "";
                 if (dllName.EndsWith(".resources", StringComparison.CurrentCultureIgnoreCase) && !culture.EndsWith("neutral", StringComparison.CurrentCultureIgnoreCase))
                 {
                     return null;

@@ -109,8 +109,10 @@ namespace JALLATIX.Collaborate.Installation.UI
             {
                 // The name must match the embedded resource exactly. If no resource matches, the
                 // stream is null, and the exception is caught and shown by StartReleasePackage.
-                var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(GetPackageFullName());
-                _zippath = ExtractZipStreamToTemp(stream, @"Collaborate");
+                using (var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(GetPackageFullName()))
+                {
+                    _zippath = ExtractZipStreamToTemp(stream, @"Collaborate");
+                }
                 return true;
             });
         }
@@ -138,9 +140,15 @@ namespace JALLATIX.Collaborate.Installation.UI
             var newZIP = Path.Combine(Path.GetTempPath(), newZipFileName); //压缩文件流保存到临时文件夹
             FileStream isZFSFile = new FileStream(newZIP, FileMode.Create); //创建零时文件
             BinaryWriter binaryWriter = new BinaryWriter(isZFSFile);
-            binaryWriter.Write(zipStreamBuffer);
-            binaryWriter.Close();
-            isZFSFile.Close();
+            try
+            {
+                binaryWriter.Write(zipStreamBuffer);
+            }
+            finally
+            {
+                binaryWriter.Close();
+                isZFSFile.Close();
+            }
 
             return newZIP;
         }
