@@ -1,3 +1,5 @@
+using JALLATIX.Collaborate.Installation;
+
 namespace HWInstallProcess
 {
     /// <summary>
@@ -8,12 +10,9 @@ namespace HWInstallProcess
     {
         public static readonly XTPackageDownloadServerFactory Instance = new XTPackageDownloadServerFactory();
 
-        private const int XTClientProductId = 11;
-        private const int XTModelServerProductId = 12;
-
         public IProductPackageDownload GetService(string userId, string domain)
         {
-            return new ProductPackageDownload(XTClientProductId, domain, "client/", userId);
+            return new ProductPackageDownload(Constant.XTProductID, domain, "client/", userId);
         }
 
         /// <summary>
@@ -21,17 +20,17 @@ namespace HWInstallProcess
         /// </summary>
         public IProductPackageDownload GetService(int revitServerVersion, string userId, string domain)
         {
-            return new ProductPackageDownload(XTModelServerProductId, domain, "modelserver/" + revitServerVersion + "/", userId);
+            return new ProductPackageDownload(Constant.XTModelServerProductID, domain, "modelserver/" + revitServerVersion + "/", userId);
         }
 
         public IProductPackageDownload GetModelServerMgrService(string userId, string domain)
         {
-            return new ProductPackageDownload(XTModelServerProductId, domain, "modelservermgr/", userId);
+            return new ProductPackageDownload(Constant.XTModelServerProductID, domain, "modelservermgr/", userId);
         }
 
         public IProductPackageDownload GetModelControlServerService(int revitServerVersion, string userId, string domain)
         {
-            return new ProductPackageDownload(XTModelServerProductId, domain, "controlmodule/" + revitServerVersion + "/", userId);
+            return new ProductPackageDownload(Constant.XTModelServerProductID, domain, "controlmodule/" + revitServerVersion + "/", userId);
         }
     }
 }
