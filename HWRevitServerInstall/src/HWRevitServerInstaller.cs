@@ -143,8 +143,7 @@ namespace HWRevitServerInstall {
 
             #region 安装MSI FORMAT
             bool enableEnglishOutput = true;
-            string OriginalWindowsFeaturesInSystem = await Task.Run(() => { return HWCMDRunner.Excute_Dism_Get_Features(installProgress, enableEnglishOutput); });
-            string allFeaturesInSystem = OriginalWindowsFeaturesInSystem;
+            string allFeaturesInSystem = await Task.Run(() => { return HWCMDRunner.Excute_Dism_Get_Features(installProgress, enableEnglishOutput); });
             //打印当前启用的windws特征                    
             await Task.Run(() => { return HWCMDRunner.Execute_Dism_Get_FeatureInfo_4_RevitServer2Run(installProgress, allFeaturesInSystem, out requiredRestart, enableEnglishOutput); });
             // Returning true tells the caller a reboot is needed. The install stops here and has
@@ -246,9 +245,8 @@ namespace HWRevitServerInstall {
                 HWSetupWindow.ShowMessageBoxAndAutoClose(revitServerWindowsFormsHost, tip, tip);
 
                 if(action4AfterInstallFinished != null) {
-                    bool tipp = true;
                     string pseudoDismLogFileFullPath = "";
-                    action4AfterInstallFinished.Invoke(tipp, tip, pseudoDismLogFileFullPath, HWModelServerComponent.RevitServer);
+                    action4AfterInstallFinished.Invoke(true, tip, pseudoDismLogFileFullPath, HWModelServerComponent.RevitServer);
                 }
                 return requiredRestart;
             }
@@ -742,7 +740,7 @@ namespace HWRevitServerInstall {
                 if(HWOSUtil.IsWindows7()) {
                     string dir = Path.Combine(Environment.GetEnvironmentVariable("windir"), "Temp");
                     DirectoryInfo directInfo = new DirectoryInfo(dir);
-                    DirectorySecurity authorized_users_gSetDirectorySecurity = directInfo.GetAccessControl(AccessControlSections.All);
+                    DirectorySecurity directorySecurity = directInfo.GetAccessControl(AccessControlSections.All);
                     //InheritanceFlags.ObjectInherit并不是针对文件夹本身说明的，而是说子内容会继承权限
                     //为了子文件夹能够继承权限，此时InheritanceFlags值为InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit
                     InheritanceFlags inheritance = InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit;
@@ -751,8 +749,8 @@ namespace HWRevitServerInstall {
                     bool isModified = false;
                     // Add merges the rule with any existing allow rule for the same identity.
                     // isModified reports whether the ACL changed.
-                    authorized_users_gSetDirectorySecurity.ModifyAccessRule(AccessControlModification.Add, authorizedUsersRule, out isModified);
-                    directInfo.SetAccessControl(authorized_users_gSetDirectorySecurity);
+                    directorySecurity.ModifyAccessRule(AccessControlModification.Add, authorizedUsersRule, out isModified);
+                    directInfo.SetAccessControl(directorySecurity);
                     logger.Info("当前系统是win7，给" + dir + "】设置完全控制权限的结果为：" + isModified);
                 }
             } catch(Exception ex) {

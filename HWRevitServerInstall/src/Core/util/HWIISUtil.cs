@@ -230,7 +230,7 @@ namespace HWRevitServerInstall.Core.util
         /// </summary>
         public static void ManageAppPoolRun(string appPoolName, String method, IProgress<string> progress = null)
         {
-            DirectoryEntry apppool = null;
+            DirectoryEntry appPools = null;
             string progressInfo = "";
             try
             {
@@ -250,10 +250,10 @@ namespace HWRevitServerInstall.Core.util
                 progressInfo = "查找应用程序池【" + appPoolName + "】即将开始...";
                 HWProgressUtil.Report(progress, progressInfo);
                 logger.Info(progressInfo);
-                apppool = new DirectoryEntry("IIS://localhost/W3SVC/AppPools");
+                appPools = new DirectoryEntry("IIS://localhost/W3SVC/AppPools");
                 // Find throws if no IIsApplicationPool of this name exists; the catch then reports
                 // it as a failed Start/Stop.
-                var T = apppool.Children.Find(appPoolName, "IIsApplicationPool");
+                var appPool = appPools.Children.Find(appPoolName, "IIsApplicationPool");
                 progressInfo = "查找应用程序池【" + appPoolName + "】完成！";
                 HWProgressUtil.Report(progress, progressInfo);
                 logger.Info(progressInfo);
@@ -261,8 +261,8 @@ namespace HWRevitServerInstall.Core.util
                 progressInfo = "应用程序池【" + appPoolName + "】执行【" + method + "】即将开始...";
                 HWProgressUtil.Report(progress, progressInfo);
                 logger.Info(progressInfo);
-                T.Invoke(method, null);
-                apppool.CommitChanges();
+                appPool.Invoke(method, null);
+                appPools.CommitChanges();
 
                 progressInfo = "应用程序池【" + appPoolName + "】执行【" + method + "】成功！";
                 HWProgressUtil.Report(progress, progressInfo);
@@ -275,9 +275,9 @@ namespace HWRevitServerInstall.Core.util
             }
             finally
             {
-                if(null != apppool)
+                if(null != appPools)
                 {
-                    apppool.Close();
+                    appPools.Close();
                 }
             }
         }

@@ -22,9 +22,8 @@ namespace HWRevitServerInstall.Core.util
                 osFullName = (String)Registry.LocalMachine.OpenSubKey("SOFTWARE\\Microsoft\\Windows NT\\CurrentVersion").GetValue("ProductName");
                 osFullName = osFullName.Trim();
             }
-            catch (Exception e)
+            catch (Exception)
             {
-                String eMsg = e.Message;
                 osFullName = "未知系统名称";
             }
         }
