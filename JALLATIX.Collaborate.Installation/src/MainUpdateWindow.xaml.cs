@@ -223,7 +223,7 @@ namespace JALLATIX.Collaborate.Installation
             });
         }
 
-        private HWInstallProcess.IProductPackageDownload CreatePackageDownloadService1()
+        private HWInstallProcess.IProductPackageDownload CreatePackageDownloadService()
         {
             HWInstallProcess.IProductPackageDownload downloadService = null;
             if (_productId == Constant.XTProductID)

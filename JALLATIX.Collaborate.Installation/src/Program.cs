@@ -48,12 +48,12 @@ namespace JALLATIX.Collaborate.Installation
         {
             string name = DllNameSpace + dllName;
             System.Diagnostics.Trace.WriteLine("动态加载 : ", dllName);
-            using (Stream Stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(name))
+            using (Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(name))
             {
-                if (Stream != null)
+                if (stream != null)
                 {
-                    byte[] ba = new byte[Stream.Length];
-                    Stream.Read(ba, 0, (int)Stream.Length);
+                    byte[] ba = new byte[stream.Length];
+                    stream.Read(ba, 0, (int)stream.Length);
                     return Assembly.Load(ba);
                 }
                 else
@@ -158,14 +158,14 @@ namespace JALLATIX.Collaborate.Installation
         {
             try
             {
-                HWInstallProcess.IProductPackageDownload downloadService1 = HWInstallProcess.XTPackageDownloadServerFactory.Instance.GetService("", 
+                HWInstallProcess.IProductPackageDownload clientDownloadService = HWInstallProcess.XTPackageDownloadServerFactory.Instance.GetService("", 
                     ServerInfoConfig.Instance.CommonServerDomain);
 
-                HWInstallProcess.IProductPackageDownload downloadService2 = HWInstallProcess.XTPackageDownloadServerFactory.Instance.GetModelServerMgrService("",
+                HWInstallProcess.IProductPackageDownload modelServerMgrDownloadService = HWInstallProcess.XTPackageDownloadServerFactory.Instance.GetModelServerMgrService("",
                        ServerInfoConfig.Instance.CommonServerDomain);
 
-                Constant.Instance.ClientVersion = downloadService1.Version;
-                Constant.Instance.ModelSrvVersion = downloadService2.Version;
+                Constant.Instance.ClientVersion = clientDownloadService.Version;
+                Constant.Instance.ModelSrvVersion = modelServerMgrDownloadService.Version;
                 return true;
             }
             catch (Exception ex)

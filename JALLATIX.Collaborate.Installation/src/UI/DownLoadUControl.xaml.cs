@@ -138,8 +138,8 @@ namespace JALLATIX.Collaborate.Installation.UI
             // user's temp folder, so earlier runs never collide.
             var newZipFileName = fileName + "_" + Guid.NewGuid() + ".zip";
             var newZIP = Path.Combine(Path.GetTempPath(), newZipFileName); //压缩文件流保存到临时文件夹
-            FileStream isZFSFile = new FileStream(newZIP, FileMode.Create); //创建零时文件
-            BinaryWriter binaryWriter = new BinaryWriter(isZFSFile);
+            FileStream zipFileStream = new FileStream(newZIP, FileMode.Create); //创建零时文件
+            BinaryWriter binaryWriter = new BinaryWriter(zipFileStream);
             try
             {
                 binaryWriter.Write(zipStreamBuffer);
@@ -147,7 +147,7 @@ namespace JALLATIX.Collaborate.Installation.UI
             finally
             {
                 binaryWriter.Close();
-                isZFSFile.Close();
+                zipFileStream.Close();
             }
 
             return newZIP;
@@ -157,12 +157,12 @@ namespace JALLATIX.Collaborate.Installation.UI
         /// 下载并开始安装
         /// </summary>
         /// <param name="installXTClient"></param>
-        /// <param name="installRevitServer1"></param>
+        /// <param name="installRevitServer"></param>
         /// <param name="installRevitModelServer"></param>
         /// <param name="installDir"></param>
         /// <param name="revitServerVersion"></param>
         /// <param name="revitServerStorageDir"></param>
-        public async void StartDownLoad(bool installXTClient, bool installRevitServer1,bool installRevitModelServer, string installDir, 
+        public async void StartDownLoad(bool installXTClient, bool installRevitServer,bool installRevitModelServer, string installDir, 
             int revitServerVersion,string revitServerStorageDir)
         {
             _installXTClient = installXTClient;
@@ -189,7 +189,7 @@ namespace JALLATIX.Collaborate.Installation.UI
 
                     // Both flags must be true to fetch the model server packages. Otherwise the
                     // document manager package service is used instead.
-                    if (installRevitModelServer & installRevitServer1)
+                    if (installRevitModelServer & installRevitServer)
                     {
                         // 取协同系统模型服务端下载资源服务
                         xtRevitMgrDownloadService =

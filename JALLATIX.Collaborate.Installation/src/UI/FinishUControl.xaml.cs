@@ -37,16 +37,16 @@ namespace JALLATIX.Collaborate.Installation.UI
 
             if (File.Exists(InstallInfo.Instance.XTClientExePath))
             {
-                Process process1 = new Process();
-                process1.StartInfo.FileName = InstallInfo.Instance.XTClientExePath;
-                process1.Start();
+                Process clientProcess = new Process();
+                clientProcess.StartInfo.FileName = InstallInfo.Instance.XTClientExePath;
+                clientProcess.Start();
             }
             
             if (File.Exists(InstallInfo.Instance.XTModelServerExePath))
             {
-                Process process2 = new Process();
-                process2.StartInfo.FileName = InstallInfo.Instance.XTModelServerExePath;
-                process2.Start();
+                Process modelServerProcess = new Process();
+                modelServerProcess.StartInfo.FileName = InstallInfo.Instance.XTModelServerExePath;
+                modelServerProcess.Start();
             }
 
             // The started programs are separate processes and keep running after the installer
