@@ -63,7 +63,7 @@ namespace JALLATIX.Collaborate.Tests
             bool? finished = null;
             service.InstallFinishedEvent += (success, tip, logPath, component) => finished = success;
 
-            await service.Install(installDir, TestEnvironment.NewDir(), null, null, Tuple.Create(12, new HWInstallProcess.api.bean.SoftPublishVersionInfo(), zip));
+            await service.Install(installDir, TestEnvironment.NewDir(), null, null, Tuple.Create(Constant.XTModelServerProductID, new HWInstallProcess.api.bean.SoftPublishVersionInfo(), zip));
 
             string managerDir = Path.Combine(installDir, Constant.RevitServerModelMgrDirName);
             Assert.True(finished);

@@ -35,9 +35,9 @@ namespace JALLATIX.Collaborate.Installation.UI
             try
             {
 
-                // The zero value of the component enum selects the Windows features help. Any
-                // other value selects the model server failure window.
-                if (_componentType == default(HWModelServerComponent))
+                // A Windows features failure opens the Windows features help. Any other component
+                // opens the model server failure window.
+                if (_componentType == HWModelServerComponent.WindowsFeatures)
                 {
                     ComponentInstallFailedWindow window = new ComponentInstallFailedWindow(_logPath);
                     window.ShowDialog();

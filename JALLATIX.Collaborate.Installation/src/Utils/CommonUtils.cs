@@ -476,17 +476,15 @@ namespace JALLATIX.Collaborate.Installation.Utils
         {
             if (dir1 == null || dir2 == null)
                 return false;
-            string ss;
-            char c = Path.DirectorySeparatorChar;
-            ss = c.ToString();
-            if (!dir1.EndsWith(ss))
+            string separator = Path.DirectorySeparatorChar.ToString();
+            if (!dir1.EndsWith(separator))
             {
-                dir1 += ss;
+                dir1 += separator;
             }
 
-            if (!dir2.EndsWith(ss))
+            if (!dir2.EndsWith(separator))
             {
-                dir2 += ss;
+                dir2 += separator;
             }
             return dir1.Equals(dir2, StringComparison.CurrentCultureIgnoreCase);
         }
@@ -559,7 +557,7 @@ namespace JALLATIX.Collaborate.Installation.Utils
         {
             int h = FindWindow(win_name, doc_name); // 获取程序进程
             if (h > 0)
-                SendMessage(h, (uint)WM_SYSCOMMAND, SC_CLOSE, 0); // 直接关闭
+                SendMessage(h, WM_SYSCOMMAND, SC_CLOSE, 0); // 直接关闭
         }
     }
 }
